@@ -82,7 +82,7 @@ namespace 電子文書管理サーバー {
             // Log
             stm = new FileStream(AppDomain.CurrentDomain.BaseDirectory + "messageLog000000.TXT", FileMode.Append);
             w = new StreamWriter(stm, Encoding.GetEncoding("Shift-Jis"));
-            savedtable = AppDomain.CurrentDomain.BaseDirectory + @"\SavedRcvData.xml";
+            savedtable = AppDomain.CurrentDomain.BaseDirectory + "SavedRcvData.xml";
             Assembly asm;
             asm = Assembly.GetExecutingAssembly();
             AssemblyName asmName;
