@@ -733,12 +733,13 @@ namespace 電子文書管理サーバー {
             log("　{0}{2}{1}{2}　上記エラーが発生したためリスタートします。", ex.Message, ex.StackTrace, Environment.NewLine);
             
             // Log
-            w.Close();
             objMutex.Close();
 
 
+            done = true;
             UDP.Close();
             Thread.Sleep(15000);
+            w.Close();
             System.Windows.Forms.Application.Restart();
             throw new Exception("リスタート後の強制終了");
         }
