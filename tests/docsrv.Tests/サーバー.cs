@@ -49,10 +49,10 @@ namespace 電子文書管理サーバー.Tests
         public List<string> メール(string to, int count)
         {
             List<string> mails = new List<string>();
+            string box = Path.Combine(maildir, "new");
             for (int i = 0; i < 200 && mails.Count < count; i++)
             {
                 Thread.Sleep(100);
-                string box = Path.Combine(maildir, "new");
                 mails = Directory.Exists(box) ? Directory.GetFiles(box).Select(File.ReadAllText).Where(m => m.Contains("To: " + to)).ToList() : mails;
             }
             return mails;

@@ -221,7 +221,6 @@ namespace 電子文書管理サーバー.Tests
                 s.WaitLog("saved. entry count was 2.");
                 Assert.True(s.Terminate());
                 s.Start();
-                s.Send("pc01|COMND|1.0|listkey");
                 string log = s.WaitLog("dictionary set count was 2.");
                 Assert.Contains("entry count in load file is 2.", log);
             }
