@@ -96,7 +96,7 @@ namespace 電子文書管理サーバー {
             log("{0}電子文書追跡管理サーバ version {1} {2}",Environment.NewLine,version,DateTime.Now);
             
             log("port number {0} Using.",受信ポート);
-            procedurethread = new Thread(process1);
+            procedurethread = new Thread(procedure);
             procedurethread.Start(); // 通信処理用
 
             
@@ -203,7 +203,7 @@ namespace 電子文書管理サーバー {
         /// <summary>
         /// 通信処理実行スレッド
         /// </summary>
-        private void process1()
+        private void procedure()
         {
             log("process thread started.");
 
@@ -321,8 +321,7 @@ namespace 電子文書管理サーバー {
                     {
                         foreach (string key in logined.Keys)
                         {
-                            d = key;
-                            log(d + " " + logined[d]);
+                            log(key + " " + logined[key]);
                         }
                         log("logined count are now {0}.", logined.Count);
                     }
@@ -376,14 +375,13 @@ namespace 電子文書管理サーバー {
                     break;
                 case "getdocumentinfo":
                     
-                    foreach (string key1 in Dic.Keys)
+                    foreach (string key in Dic.Keys)
                     {
-                        d = key1;
-                        if (t[6] == d.Split('|')[0] || t[6].StartsWith(d.Split('|')[0] + @"\"))
+                        if (t[6] == key.Split('|')[0] || t[6].StartsWith(key.Split('|')[0] + @"\"))
                         {
-                            if (t[7] == d.Split('|')[1])
+                            if (t[7] == key.Split('|')[1])
                             {
-                                e = Dic[d];
+                                e = Dic[key];
                                 if (t[3]=="WATCH")
                                 {
                                     if(t[0].Split('+')[1] != "2224")
@@ -431,23 +429,22 @@ namespace 電子文書管理サーバー {
                     break;
                 case "chgdocumentname":
                     bool flg = false;
-                    foreach (string key2 in Dic.Keys)
+                    foreach (string key in Dic.Keys)
                     {
-                        d = key2;
-                        if (t[6] == d.Split('|')[0] || t[6].StartsWith(d.Split('|')[0] + @"\"))
+                        if (t[6] == key.Split('|')[0] || t[6].StartsWith(key.Split('|')[0] + @"\"))
                         {
-                            if (t[7] == d.Split('|')[1])
+                            if (t[7] == key.Split('|')[1])
                             {
                                 flg = true;
-                                h = Dic[d];
-                                Dic.Remove(d);
+                                h = Dic[key];
+                                Dic.Remove(key);
                                 try
                                 {
-                                    Dic.Add(d.Split('|')[0] + "|" + t[8], h.Replace(t[7], t[8]));
+                                    Dic.Add(key.Split('|')[0] + "|" + t[8], h.Replace(t[7], t[8]));
                                 }
                                 catch (ArgumentException)
                                 {
-                                    log("duplicate key = " + d.Split('|')[0] + "|" + t[8]);
+                                    log("duplicate key = " + key.Split('|')[0] + "|" + t[8]);
                                 }
                                 
                                 更新cnt++;
@@ -461,12 +458,11 @@ namespace 電子文書管理サーバー {
                 case "getdocumentname":
                     foreach (string value in Dic.Values)
                     {
-                        h = value;
-                        if (h.Split('|').Length > 10)
+                        if (value.Split('|').Length > 10)
                         {
-                            if ("" != h.Split('|')[10] && t[6] == h.Split('|')[10])
+                            if ("" != value.Split('|')[10] && t[6] == value.Split('|')[10])
                             {
-                                udpsend(t[0],h.Substring(h.IndexOf("|") + 1));
+                                udpsend(t[0],value.Substring(value.IndexOf("|") + 1));
                                 break;
                             }
                         }
@@ -475,20 +471,19 @@ namespace 電子文書管理サーバー {
                     break;
                 case "replacecomment":
                     flg = false;
-                    foreach (string key3 in Dic.Keys)
+                    foreach (string key in Dic.Keys)
                     {
-                        d = key3;
-                        if (t[6] == d.Split('|')[0] || t[6].StartsWith(d.Split('|')[0] + @"\"))
+                        if (t[6] == key.Split('|')[0] || t[6].StartsWith(key.Split('|')[0] + @"\"))
                         {
-                            if (t[7] == d.Split('|')[1])
+                            if (t[7] == key.Split('|')[1])
                             {
                                 flg = true;
-                                h = Dic[d];
+                                h = Dic[key];
                                 v = h.Split('|');
                                 v[8] = t[8];
                                 v[9] = t[9];
                                 w = string.Join(@"|", v);
-                                Dic[d] = w;
+                                Dic[key] = w;
                                 更新cnt++;
                                 log("comment changed");
                                 break;
@@ -512,17 +507,15 @@ namespace 電子文書管理サーバー {
                 case "list":
                     foreach (string value in Dic.Values)
                     {
-                        h = value;
-                        log("{0}", h);
+                        log("{0}", value);
                     }
                     log("");
                     log(" {0} entries listing end", Dic.Count);
                     break;
                 case "listkey":
-                    foreach (string key4 in Dic.Keys)
+                    foreach (string key in Dic.Keys)
                     {
-                        d = key4;
-                        log("{0}", d);
+                        log("{0}", key);
                     }
                     log("");
                     log(" {0} keys listing end", Dic.Count);
