@@ -83,11 +83,7 @@ namespace 電子文書管理サーバー {
             stm = new FileStream(AppDomain.CurrentDomain.BaseDirectory + "messageLog000000.TXT", FileMode.Append);
             w = new StreamWriter(stm, Encoding.GetEncoding("Shift-Jis"));
             savedtable = AppDomain.CurrentDomain.BaseDirectory + "SavedRcvData.xml";
-            Assembly asm;
-            asm = Assembly.GetExecutingAssembly();
-            AssemblyName asmName;
-            asmName = asm.GetName();
-            version = asmName.Version.ToString();
+            version = Assembly.GetExecutingAssembly().GetName().Version.ToString();
 
 
             
@@ -279,7 +275,6 @@ namespace 電子文書管理サーバー {
             string e;
             string h;
             string[] v;
-            string w;
 
             command = t[5];
 
@@ -482,8 +477,7 @@ namespace 電子文書管理サーバー {
                                 v = h.Split('|');
                                 v[8] = t[8];
                                 v[9] = t[9];
-                                w = string.Join(@"|", v);
-                                Dic[key] = w;
+                                Dic[key] = string.Join(@"|", v);
                                 更新cnt++;
                                 log("comment changed");
                                 break;
@@ -540,7 +534,7 @@ namespace 電子文書管理サーバー {
                     更新cnt = 保存までの受信数 + 1;
                     break;
                 case "flush":
-                    this.w.Flush();
+                    w.Flush();
                     break;
                 case "purge":
                     dicToDS();
@@ -685,10 +679,10 @@ namespace 電子文書管理サーバー {
                 w.WriteLine("log file switched");
                 w.Dispose();
                 stm.Dispose();
-                stm = new FileStream(string.Concat(new string[] { AppDomain.CurrentDomain.BaseDirectory, "messageLog", DateTime.Today.Year.ToString(), DateTime.Today.Month.ToString("00"), ".TXT" }), FileMode.Append);
+                stm = new FileStream(AppDomain.CurrentDomain.BaseDirectory + "messageLog" + DateTime.Today.Year.ToString() + DateTime.Today.Month.ToString("00") + ".TXT", FileMode.Append);
                 w = new StreamWriter(stm, Encoding.GetEncoding("Shift-Jis"));
                 w.WriteLine(editstring, editvalue);
-                File.Delete(string.Concat(new string[] { AppDomain.CurrentDomain.BaseDirectory, "messageLog", DateTime.Today.AddMonths(-1 * ログ保存月数).Year.ToString(), DateTime.Today.AddMonths(-1 * ログ保存月数).Month.ToString("00"), ".TXT" }));
+                File.Delete(AppDomain.CurrentDomain.BaseDirectory + "messageLog" + DateTime.Today.AddMonths(-1 * ログ保存月数).Year.ToString() + DateTime.Today.AddMonths(-1 * ログ保存月数).Month.ToString("00") + ".TXT");
                 File.Delete(AppDomain.CurrentDomain.BaseDirectory + "messageLog000000.TXT");
             }
 
@@ -718,7 +712,6 @@ namespace 電子文書管理サーバー {
 
             }
             List<string> tos = new List<string>();
-            tos.Clear();
             tos.Add(障害通知アドレス);
             メール.send(tos, "文書追跡管理サーバー障害発生！！！！！！！"
 , string.Format(@"{0}{2}{2}{1}",ex.Message,ex.StackTrace,Environment.NewLine));
