@@ -596,30 +596,30 @@ namespace 電子文書管理サーバー {
                 string datetimetext;
 
 
-                string datemonth;
-                string datemonday;
+                string monthday;
+                string month;
                 string year;
-                string ym;
+                string lastyear;
 
                 
-                DateTime dt2;
+                DateTime dt;
                 datetimetext = text.Split('|')[1];
-                datemonth = datetimetext.Remove(5);
-                datemonday = datemonth.Remove(2);
+                monthday = datetimetext.Remove(5);
+                month = monthday.Remove(2);
                 year = System.DateTime.Today.Year.ToString();
-                ym = (System.DateTime.Today.Year - 1).ToString(); 
-                if(Int16.Parse(datemonday)>System.DateTime.Today.Month)
+                lastyear = (System.DateTime.Today.Year - 1).ToString(); 
+                if(Int16.Parse(month)>System.DateTime.Today.Month)
                 {
-                    datetimetext = ym + "/" + datemonth;
+                    datetimetext = lastyear + "/" + monthday;
                 }
                 else
                 {
-                    datetimetext = year + "/" + datemonth;
+                    datetimetext = year + "/" + monthday;
                 }
                 
-                TimeSpan ts2 = TimeSpan.FromDays(int.Parse(保存日数));
-                dt2 = DateTime.Parse(datetimetext);
-                if (DateTime.Today > dt2 + ts2)
+                TimeSpan ts = TimeSpan.FromDays(int.Parse(保存日数));
+                dt = DateTime.Parse(datetimetext);
+                if (DateTime.Today > dt + ts)
                 {
                     drc[i].Delete();
                     rtn++;
